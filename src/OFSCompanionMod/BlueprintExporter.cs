@@ -347,6 +347,19 @@ namespace OFSCompanionMod
             return "[" + string.Join(",", parts) + "]";
         }
 
+        static string TransformArrayToJson(Transform[] arr)
+        {
+            if (arr == null) return "";
+            var parts = new List<string>();
+            foreach (var t in arr)
+            {
+                if (t == null) { parts.Add("null"); continue; }
+                var p = t.position;
+                parts.Add($"{{\"x\":{F(p.x)},\"y\":{F(p.y)},\"z\":{F(p.z)}}}");
+            }
+            return string.Join(",", parts);
+        }
+
         // ----------------------------------------------------------------
         //  Tiny helpers
         // ----------------------------------------------------------------

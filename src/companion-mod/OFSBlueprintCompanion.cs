@@ -178,7 +178,7 @@ public static class FindLevelEntry_CapturePatch
 
     // Convert a serialized UnityEvent into one-line description for the
     // text dump. Silently ignores target lookup failures.
-    static string DescribeEvent(UnityEngine.Events.UnityEvent evt)
+    internal static string DescribeEvent(UnityEngine.Events.UnityEvent evt)
     {
         if (evt == null) return "(null)";
         int n = 0;
