@@ -79,9 +79,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr ptr) { }
