@@ -36,8 +36,8 @@ foreach (var b in scene.belts)
     var belt = Place(b.name, b.position, b.yaw).AddComponent<T_ConveyorBelt>();
     (belt.SaveID, belt.IsSplitter) = (b.saveId, b.splitter);
     belt.lanes.AddRange(b.lanes.Select(l => (V(l[0]), V(l[1]))));
-    belt.exitPoints = b.exitPoints.Select((p, i) => p == null ? null : Place($"{b.name} exit {i}", p).transform).ToArray();
-    belt.entryPoints = b.entryPoints.Select((p, i) => p == null ? null : Place($"{b.name} entry {i}", p).transform).ToArray();
+    belt.exitPoints = Points($"{b.name} exit", b.exitPoints);
+    belt.entryPoints = Points($"{b.name} entry", b.entryPoints);
     belt.exitStates.AddRange(b.exitStates);
     belt.exitFilterTypes.AddRange(b.exitFilterTypes);
     belt.exitFilterItemIds.AddRange(b.exitFilterItemIds);
@@ -106,6 +106,9 @@ GameObject Collider(ColliderData c)
     go.AddComponent<BoxCollider>().bounds = new Bounds(V(c.center), V(c.size));
     return go;
 }
+
+Transform[] Points(string name, List<float[]> points) =>
+    points.Select((p, i) => p == null ? null : Place($"{name} {i}", p).transform).ToArray();
 
 static Vector3 V(float[] a) => new(a[0], a[1], a[2]);
 

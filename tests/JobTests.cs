@@ -93,10 +93,11 @@ public class JobTests
         var sm = SaveLoadManager.Instance = new SaveLoadManager();
         try
         {
-            int files = Directory.Exists(Dir) ? Directory.GetFiles(Dir).Length : 0;
+            int Files() => Directory.Exists(Dir) ? Directory.GetFiles(Dir).Length : 0;
+            int files = Files();
             string log = Logged(() => Host.RunFrame(Keyboard.current.f8Key));
             Assert.Contains("[Warning:OFS Blueprint Companion] F8 pressed but no slot is currently loaded -- can't export.", log);
-            Assert.Equal(files, Directory.Exists(Dir) ? Directory.GetFiles(Dir).Length : 0);
+            Assert.Equal(files, Files());
 
             sm.Load(9);
             Host.RunFrame(Keyboard.current.f8Key);
