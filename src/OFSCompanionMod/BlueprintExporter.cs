@@ -249,21 +249,21 @@ namespace OFSCompanionMod
                     if (stateList != null)
                     {
                         savedExitStates = new bool[stateList.Count];
-                        for (int si2 = 0; si2 < stateList.Count; si2++) savedExitStates[si2] = stateList[si2];
+                        for (int i = 0; i < stateList.Count; i++) savedExitStates[i] = stateList[i];
                     }
 
                     var typeList = belt.exitFilterTypes;
                     if (typeList != null)
                     {
                         savedExitFilterTypes = new int[typeList.Count];
-                        for (int si2 = 0; si2 < typeList.Count; si2++) savedExitFilterTypes[si2] = typeList[si2];
+                        for (int i = 0; i < typeList.Count; i++) savedExitFilterTypes[i] = typeList[i];
                     }
 
                     var itemIdList = belt.exitFilterItemIds;
                     if (itemIdList != null)
                     {
                         savedExitFilterItemIds = new string[itemIdList.Count];
-                        for (int si2 = 0; si2 < itemIdList.Count; si2++) savedExitFilterItemIds[si2] = itemIdList[si2];
+                        for (int i = 0; i < itemIdList.Count; i++) savedExitFilterItemIds[i] = itemIdList[i];
                     }
                 }
                 catch (Exception ex) { Plugin.Log.LogWarning($"Reading exit SyncLists failed on belt {idx}: {ex.Message}"); }
