@@ -30,7 +30,7 @@ namespace OFSCompanionMod
             var sb = new StringBuilder();
             sb.Append("{\n");
             sb.Append($"  \"generatedBy\": \"OFSCompanionMod\",\n");
-            sb.Append($"  \"modVersion\": {JsonStr("1.9.0")},\n");
+            sb.Append($"  \"modVersion\": {JsonStr(Plugin.ModVersion)},\n");
             sb.Append($"  \"capturedAt\": {JsonStr(DateTime.UtcNow.ToString("o"))},\n");
             sb.Append($"  \"saveSlot\": {JsonStr($"OFS_{slot:D4}")},\n");
             sb.Append($"  \"configId\": {JsonStr(GetActiveConfigId())},\n");

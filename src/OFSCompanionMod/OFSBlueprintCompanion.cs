@@ -11,7 +11,7 @@ using UnityEngine.InputSystem;
 
 namespace OFSCompanionMod;
 
-[BepInPlugin("com.ofsblueprint.companion", "OFS Blueprint Companion", "1.9.0")]
+[BepInPlugin("com.ofsblueprint.companion", "OFS Blueprint Companion", Plugin.ModVersion)]
 public class Plugin : BasePlugin
 {
     public static ManualLogSource Log;
